@@ -30,8 +30,8 @@ public static class Program {
         var asset = InstallEngine.Install(Path.GetFullPath(args[1]), root, (_) => {});
         // Shortcut choices are read before Register runs so an upgrade keeps whichever startup and
         // desktop shortcuts the user already had.
-        var startup = File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup), "柠好外贸工具箱.lnk"));
-        var desktop = File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "柠好外贸工具箱.lnk"));
+        var startup = File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup), "晨帆外贸工具箱.lnk"));
+        var desktop = File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "晨帆外贸工具箱.lnk"));
         // Installed processes are stopped before Register and before the app is relaunched through
         // start.vbs with "show".
         InstallEngine.StopInstalledProcesses(root);
