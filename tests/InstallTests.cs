@@ -102,7 +102,7 @@ public class InstallTests : IDisposable {
     public void LauncherWritesUtf16ScriptWithEscapedQuotes() {
         string script = File.ReadAllText(InstallEngine.Launcher(root, Path.Combine(root, "say \"hi\"")), Encoding.Unicode);
         Assert.Equal(new byte[] { 0xFF, 0xFE }, File.ReadAllBytes(Path.Combine(root, "start.vbs")).Take(2));
-        Assert.Contains("shell.CurrentDirectory = \"" + root + "/say \"\"hi\"\"\"", script);
+        Assert.Contains("shell.CurrentDirectory = \"" + Path.Combine(root, "say \"\"hi\"\"") + "\"", script);
         Assert.Contains("command = command & \" --console\"\r\nIf WScript.Arguments.Count = 0 Then command = command & \" --background\"", script);
     }
 
