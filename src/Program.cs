@@ -16,6 +16,8 @@ public static class Program {
   [STAThread]
   public static int Main(string[] args) {
     Application.EnableVisualStyles();
+    // Set once no command-line mode matched, so an error from the setup window reaches a message box.
+    bool window = false;
     try {
       if (args.Length == 3 && args[0] == "--verify-package") {
         var hash = InstallEngine.Install(Path.GetFullPath(args[1]), Path.GetFullPath(args[2]), (_) => {});
@@ -49,6 +51,7 @@ public static class Program {
       }
       // Any argument set not matched above, including an unknown component name, falls through to
       // the plain setup window with addComponent null.
+      window = true;
       string addComponent = args.Length == 2 && args[0] == "--add-component" && (args[1] == "video" || args[1] == "translation") ? args[1] : null;
       // Only the first instance in the session owns this mutex; a second launch shows a message
       // and exits with 1.
@@ -61,7 +64,7 @@ public static class Program {
     } catch (Exception error) {
       // Command-line modes report errors on stderr, while uninstall and the setup window show a
       // message box.
-      if (args.Length > 0 && args[0] != "--uninstall") { Console.Error.WriteLine(error.Message); return 1; }
+      if (!window && args[0] != "--uninstall") { Console.Error.WriteLine(error.Message); return 1; }
       MessageBox.Show("无法完成操作：" + error.Message);
       return 1;
     }
