@@ -20,8 +20,8 @@ public static class Program {
     bool window = false;
     try {
       if (args.Length == 3 && args[0] == "--verify-package") {
-        var hash = InstallEngine.Install(Path.GetFullPath(args[1]), Path.GetFullPath(args[2]), (_) => {});
-        File.WriteAllText(Path.Combine(args[2], "verified.txt"), hash);
+        var target = InstallEngine.Install(Path.GetFullPath(args[1]), Path.GetFullPath(args[2]), (_) => {});
+        File.WriteAllText(Path.Combine(args[2], "verified.txt"), target);
         return 0;
       }
       if (args.Length == 2 && args[0] == "--upgrade-installed") {
@@ -29,7 +29,7 @@ public static class Program {
         if (string.IsNullOrEmpty(root) || !File.Exists(Path.Combine(root, ".evneria-install-root")) || File.ReadAllText(Path.Combine(root, ".evneria-install-root")) != "EvneriaToolbox") {
           throw new IOException("找不到已有工具箱安装。");
         }
-        var asset = InstallEngine.Install(Path.GetFullPath(args[1]), root, (_) => {});
+        var target = InstallEngine.Install(Path.GetFullPath(args[1]), root, (_) => {});
         // Shortcut choices are read before Register runs so an upgrade keeps whichever startup and
         // desktop shortcuts the user already had.
         var startup = File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup), "晨帆外贸工具箱.lnk"));
@@ -37,7 +37,7 @@ public static class Program {
         // Installed processes are stopped before Register and before the app is relaunched through
         // start.vbs with "show".
         InstallEngine.StopInstalledProcesses(root);
-        InstallEngine.Register(root, asset, startup, desktop);
+        InstallEngine.Register(root, target, startup, desktop);
         Process.Start(new ProcessStartInfo("wscript.exe", "\"" + Path.Combine(root, "start.vbs") + "\" show") { UseShellExecute = false, CreateNoWindow = true });
         return 0;
       }
