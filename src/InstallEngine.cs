@@ -196,14 +196,14 @@ public static class InstallEngine {
     public static void Register(string installBase, string target, bool autoStart, bool desktop) {
         // Mark ownership before any shortcut is created so uninstall can safely remove user shortcuts.
         File.WriteAllText(Path.Combine(installBase, ".evneria-install-root"), "EvneriaToolbox");
-        string arguments = Launcher(installBase, target);
+        string launcher = Launcher(installBase, target);
         string translateLauncher = Path.Combine(installBase, "translate.vbs");
         File.WriteAllText(translateLauncher, "Set shell = CreateObject(\"WScript.Shell\")\r\nshell.Environment(\"PROCESS\")(\"EVNERIA_LOCAL_NO_SHORTCUT\") = \"1\"\r\nshell.CurrentDirectory = \"" + target.Replace("\"", "\"\"") + "\"\r\nshell.Run Chr(34) & \"" + Path.Combine(target, "local_tool.exe").Replace("\"", "\"\"") + "\" & Chr(34) & \" --console\", 0, False\r\n", System.Text.Encoding.Unicode);
         string icon = Path.Combine(target, "toolbox.ico");
-        Startup(Environment.GetFolderPath(Environment.SpecialFolder.Startup), arguments, autoStart, icon);
-        if (desktop) Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "晨帆外贸工具箱.lnk"), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "wscript.exe"), "\"" + arguments + "\" show", installBase, icon);
+        Startup(Environment.GetFolderPath(Environment.SpecialFolder.Startup), launcher, autoStart, icon);
+        if (desktop) Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "晨帆外贸工具箱.lnk"), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "wscript.exe"), "\"" + launcher + "\" show", installBase, icon);
         string group = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), Product);
-        Shortcut(Path.Combine(group, "晨帆外贸工具箱.lnk"), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "wscript.exe"), "\"" + arguments + "\" show", installBase, icon);
+        Shortcut(Path.Combine(group, "晨帆外贸工具箱.lnk"), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "wscript.exe"), "\"" + launcher + "\" show", installBase, icon);
         Shortcut(Path.Combine(group, "账号与工具设置.lnk"), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "wscript.exe"), "\"" + translateLauncher + "\"", installBase, icon);
         using (RegistryKey protocol = Registry.CurrentUser.CreateSubKey("Software\\Classes\\ninghaotoolbox")) {
             protocol.SetValue("", "URL:晨帆外贸工具箱"); protocol.SetValue("URL Protocol", "");
@@ -241,11 +241,11 @@ public static class InstallEngine {
     public static void Uninstall() {
         // The base is the folder of the running executable, which is why uninstall must run from
         // the copied Setup.exe.
-        string base_ = Path.GetDirectoryName(Application.ExecutablePath);
-        string marker = Path.Combine(base_, ".evneria-install-root");
+        string installBase = Path.GetDirectoryName(Application.ExecutablePath);
+        string marker = Path.Combine(installBase, ".evneria-install-root");
         if (!File.Exists(marker) || File.ReadAllText(marker) != "EvneriaToolbox") throw new IOException("安装目录无法确认，请联系支持。");
         if (MessageBox.Show("卸载会退出工具箱并移除开机启动项。请先保存正在处理的任务。已保存的成品会保留。", "卸载晨帆外贸工具箱", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;
-        StopInstalledProcesses(base_);
+        StopInstalledProcesses(installBase);
         // The empty script path is not used when disabling. Only the startup shortcut is deleted.
         Startup(Environment.GetFolderPath(Environment.SpecialFolder.Startup), "", false, null);
         string desktop = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "晨帆外贸工具箱.lnk");
@@ -256,9 +256,9 @@ public static class InstallEngine {
         itemPath = Path.Combine(group, "账号与工具设置.lnk");
         if (File.Exists(itemPath)) File.Delete(itemPath);
         // Remove content that belongs to the applications, but keep remains of any unexpected version.
-        RemoveInstalledFiles(base_);
-        string start = Path.Combine(base_, "start.vbs"); if (File.Exists(start)) File.Delete(start);
-        string translate = Path.Combine(base_, "translate.vbs");
+        RemoveInstalledFiles(installBase);
+        string start = Path.Combine(installBase, "start.vbs"); if (File.Exists(start)) File.Delete(start);
+        string translate = Path.Combine(installBase, "translate.vbs");
         string registered = (string)Registry.GetValue("HKEY_CURRENT_USER\\Software\\Classes\\ninghaotoolbox\\shell\\open\\command", "", "") ?? "";
         // The link protocol is removed only when it still points at this installation's
         // translate.vbs, so a registration from another installation is left in place.
