@@ -28,11 +28,9 @@ public static class InstallEngine {
     /// </summary>
     public static string Package(string component) { return "evneria-toolbox-" + component + "-" + Version + ".zip"; }
     static string[] Pin(string component) {
-        string[] pins = ComponentPins.Split(';');
         // Pins are listed in the same order as Components. A name not in Components gives index -1
         // and throws.
-        string match = pins[Array.IndexOf(Components, component)];
-        return match.Split(':');
+        return ComponentPins.Split(';')[Array.IndexOf(Components, component)].Split(':');
     }
     public static long ComponentSize(string component) { return long.Parse(Pin(component)[0]); }
     public static bool ValidComponent(string file, string component) {
@@ -168,8 +166,7 @@ public static class InstallEngine {
 
     public static void Shortcut(string path, string exe, string args, string working, string icon) {
         Directory.CreateDirectory(Path.GetDirectoryName(path));
-        Type shellType = Type.GetTypeFromProgID("WScript.Shell");
-        dynamic shell = Activator.CreateInstance(shellType);
+        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
         dynamic link = shell.CreateShortcut(path);
         // WindowStyle 7 starts the target minimized.
         link.TargetPath = exe; link.Arguments = args; link.WorkingDirectory = working; link.IconLocation = icon + ",0"; link.WindowStyle = 7; link.Save();
